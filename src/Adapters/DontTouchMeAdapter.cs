@@ -231,12 +231,12 @@ namespace ControlCompanyModdedMonsters.Adapters
         public static object BuildAttributes()
         {
             return ControlCompanyBridge.CreateEnemyAttributes(
-                displayName: "Don't Touch Me",
+                enemyName: "Don't Touch Me",
                 walkSpeed: PluginConfig.DtmWalkSpeed.Value,
                 runSpeed: PluginConfig.DtmRunSpeed.Value,
-                yOffset: -3.0f,
-                cameraHeightOffset: 1.6f,
-                hasFlashlight: true
+                camDistance: -3.0f,
+                camHeight: 1.6f,
+                playerControlsRotation: true
             );
         }
 

@@ -132,12 +132,12 @@ namespace ControlCompanyModdedMonsters.Adapters
         public static object BuildAttributes()
         {
             return ControlCompanyBridge.CreateEnemyAttributes(
-                displayName: "Herobrine",
+                enemyName: "Herobrine",
                 walkSpeed: PluginConfig.HerobrineWalkSpeed.Value,
                 runSpeed: PluginConfig.HerobrineRunSpeed.Value,
-                yOffset: -3.5f,
-                cameraHeightOffset: 2.2f,
-                hasFlashlight: true,
+                camDistance: -3.5f,
+                camHeight: 2.2f,
+                playerControlsRotation: true,
                 true
             );
         }

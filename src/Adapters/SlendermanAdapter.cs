@@ -27,10 +27,10 @@ namespace ControlCompanyModdedMonsters.Adapters
                 "Faceless Stalker",
                 walkSpeed: PluginConfig.SlenderWalkSpeed.Value,
                 runSpeed: PluginConfig.SlenderRunSpeed.Value,
-                outOfViewFadeStart: -4f,
-                outOfViewFadeDistance: 2.8f,
-                allowPlayerDeath: true,
-                rotatesTowardsTarget: true);
+                camDistance: -4f,
+                camHeight: 2.8f,
+                playerControlsRotation: true,
+                useLerpRotation: true);
         }
 
         public override void OnInitialized()
@@ -98,7 +98,7 @@ namespace ControlCompanyModdedMonsters.Adapters
             }
             EnemySyncHelper.FreezeAgent(Agent);
             // An interval of 0.08 s means about 12.5 host syncs per second.
-            EnemySyncHelper.TickHostSync(EnemyAI, ref _syncTimer, interval: 0.08f);
+            EnemySyncHelper.TickHostSync(EnemyAI, ref _syncTimer, posSyncInterval: 0.08f);
 
             // 追击 + 可见时近身击杀：chase 模式下靠近玩家即视为碰撞。
             if (IsInChaseMode && !IsInvisible)
