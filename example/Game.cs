@@ -47,7 +47,6 @@ public static class Game
 
         // The moon's lists as the game and the mods leave them: the other monsters are only loaded.
         var moon = ScriptableObject.CreateInstance<SelectableLevel>();
-        moon.PlanetName = "Experimentation";
         moon.Enemies.Add(new SpawnableEnemyWithRarity(CreateBaseGameEnemy(), 100));
         moon.Enemies.Add(new SpawnableEnemyWithRarity(ImmortalSnail.Plugin.SnailEnemy, 10));
         moon.Enemies.Add(new SpawnableEnemyWithRarity(LurkerMod.Plugin.LurkerEnemy, 10));

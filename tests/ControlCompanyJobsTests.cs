@@ -121,6 +121,9 @@ public class ControlCompanyJobsTests
         World.Run("wait 1");
         Assert.Equal(World.Player(1), lurker.targetPlayer);
         Assert.Equal((new Vector3(7f, 0f, 0f), 0UL), (lurker.transform.position, lurker.OwnerClientId));
+        World.Run("move 0 1", "wait 0.3", "move 0 0", "wait 0.1");
+        Assert.Equal(lurker.transform.position, lurker.serverPosition);
+        Assert.NotEqual(new Vector3(7f, 0f, 0f), lurker.serverPosition);
 
         World.Run("ai", "wait 0.5");
         Assert.Equal(1UL, lurker.OwnerClientId);

@@ -113,7 +113,6 @@ public class SpawnableEnemyWithRarity
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();

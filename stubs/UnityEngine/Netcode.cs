@@ -45,11 +45,8 @@ namespace Unity.Netcode
     {
         public ulong OwnerClientId { get; private set; }
 
-        public bool IsSpawned { get; private set; }
-
         public void SpawnWithOwnership(ulong clientId)
         {
-            IsSpawned = true;
             OwnerClientId = clientId;
         }
 
