@@ -135,7 +135,8 @@ public class StalkerAndHerobrineTests
         herobrine.serverPosition = new Vector3(10f, 0f, 0f);
         herobrine.SetEnemyVisible(false);
         var network = NetworkManager.Singleton!;
-        (network.IsHost, network.IsServer, network.LocalClientId) = (false, false, 1UL);
+        (network.IsHost, network.IsServer, network.LocalClientId) = (false, false, 2UL);
+        GameNetworkManager.Instance.localPlayerController = World.Player(2);
         try
         {
             PluginConfig.HerobrineVisibleToAllClientsWithAddon.Value = false;
@@ -145,10 +146,17 @@ public class StalkerAndHerobrineTests
             World.Run("wait 0.2");
             Assert.InRange(herobrine.transform.position.x, 1f, 9.9f);
             Assert.Equal((true, false), (herobrine.MainRenderer.enabled, herobrine.EntityLookAt.enabled));
+
+            // This client's own player is the haunted one (not slot 0): its native Update runs.
+            herobrine.hauntingPlayer = World.Player(2);
+            var puppeted = herobrine.transform.position;
+            World.Run("wait 0.2");
+            Assert.Equal((puppeted, true), (herobrine.transform.position, herobrine.EntityLookAt.enabled));
         }
         finally
         {
             (network.IsHost, network.IsServer, network.LocalClientId) = (true, true, 0UL);
+            GameNetworkManager.Instance.localPlayerController = World.Player(0);
             PluginConfig.HerobrineVisibleToAllClientsWithAddon.Value = true;
             Object.Destroy(body);
         }

@@ -125,8 +125,7 @@ namespace ControlCompanyModdedMonsters.Adapters
             if (!__instance.IsHost && !__instance.IsOwner && __instance.OwnerClientId == 0UL && PluginConfig.HerobrineVisibleToAllClientsWithAddon.Value && __instance.currentBehaviourStateIndex == 2)
             {
                 PlayerControllerB hauntingPlayer = HerobrineReflection.GetHauntingPlayer(__instance);
-                PlayerControllerB[] allPlayerScripts = StartOfRound.Instance?.allPlayerScripts;
-                PlayerControllerB localPlayer = (allPlayerScripts != null && allPlayerScripts.Length > 0) ? allPlayerScripts[0] : null;
+                PlayerControllerB localPlayer = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
                 if (hauntingPlayer != null && localPlayer != null && hauntingPlayer != localPlayer)
                 {
                     Vector3 currentPosition = __instance.transform.position;
