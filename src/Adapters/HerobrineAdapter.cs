@@ -69,9 +69,9 @@ namespace ControlCompanyModdedMonsters.Adapters
             return _mainRendererField?.GetValue(ai) as SkinnedMeshRenderer;
         }
 
-        public static GameNetcodeStuff.PlayerControllerB GetHauntingPlayer(EnemyAI ai)
+        public static PlayerControllerB GetHauntingPlayer(EnemyAI ai)
         {
-            return _hauntingPlayerField?.GetValue(ai) as GameNetcodeStuff.PlayerControllerB;
+            return _hauntingPlayerField?.GetValue(ai) as PlayerControllerB;
         }
 
         public static Vector4 GetAgentSpeeds(EnemyAI ai)
@@ -138,7 +138,7 @@ namespace ControlCompanyModdedMonsters.Adapters
                 camDistance: -3.5f,
                 camHeight: 2.2f,
                 playerControlsRotation: true,
-                true
+                useLerpRotation: true
             );
         }
 
